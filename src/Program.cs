@@ -723,7 +723,7 @@ namespace ZalmeTix
                 int errors = rel != null && rel["ReadErrorsTotal"] != null ? Convert.ToInt32(rel["ReadErrorsTotal"]) : 0;
 
                 int diskIndex = -1;
-                int.TryParse(WmiStr(disk, "DeviceId"), out diskIndex);
+                if (!int.TryParse(WmiStr(disk, "DeviceId"), out diskIndex)) diskIndex = -1;
                 // The direct read is attempted only when at least one of wear, hours or temp is
                 // still null.
                 if (diskIndex >= 0 && (wear == null || hours == null || temp == null))

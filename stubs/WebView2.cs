@@ -13,19 +13,23 @@ using System.Windows.Forms;
 namespace Microsoft.Web.WebView2.WinForms
 {
     /// <summary>
-    /// The control placed on the form; its CoreWebView2 exists once EnsureCoreWebView2Async ran.
+    /// The control placed on the form, a read-only text box here; its CoreWebView2 exists once
+    /// EnsureCoreWebView2Async ran.
     /// </summary>
-    public class WebView2 : Control
+    public class WebView2 : TextBox
     {
-        readonly TextBox view = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill };
-
-        public WebView2() { Controls.Add(view); }
+        public WebView2()
+        {
+            Multiline = true;
+            ReadOnly = true;
+            ScrollBars = ScrollBars.Both;
+        }
 
         public Core.CoreWebView2 CoreWebView2 { get; private set; }
 
         public Task EnsureCoreWebView2Async(Core.CoreWebView2Environment environment)
         {
-            if (CoreWebView2 == null) CoreWebView2 = new Core.CoreWebView2(view);
+            if (CoreWebView2 == null) CoreWebView2 = new Core.CoreWebView2(this);
             return Task.FromResult(0);
         }
     }
