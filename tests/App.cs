@@ -57,15 +57,21 @@ namespace ZalmeTix.Tests
             psi.Environment["PATH"] = Path.Combine(Meta("StubsDir"), "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
             psi.Environment["STANDIN_MACHINE"] = Machine;
             if (home != null) psi.Environment["HOME"] = home;
-            process = Process.Start(psi);
             Port = port;
+            Assert.False(Listening(), "port " + port + " is held by another program");
+            process = Process.Start(psi);
             for (var sw = Stopwatch.StartNew(); ; Thread.Sleep(200))
             {
                 Assert.False(process.HasExited, "ZalmeTix.exe ended at start");
                 Assert.True(sw.Elapsed < TimeSpan.FromSeconds(60), "no listener on port " + port);
-                try { using (new TcpClient("127.0.0.1", port)) break; }
-                catch (SocketException) { }
+                if (Listening()) break;
             }
+        }
+
+        bool Listening()
+        {
+            try { using (new TcpClient("127.0.0.1", Port)) return true; }
+            catch (SocketException) { return false; }
         }
 
         public void SetWmi(object wmi) => File.WriteAllText(Path.Combine(Machine, "wmi.json"), JsonSerializer.Serialize(wmi));
