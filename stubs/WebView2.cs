@@ -70,7 +70,9 @@ namespace Microsoft.Web.WebView2.Core
         public CoreWebView2Settings Settings { get; private set; }
 
         // The page asks for no permission here, so nothing raises this event.
+#pragma warning disable CS0067
         public event EventHandler<CoreWebView2PermissionRequestedEventArgs> PermissionRequested;
+#pragma warning restore CS0067
 
         /// <summary>
         /// Fetches the address on a pool thread; the completion runs on the UI thread, which
