@@ -54,6 +54,7 @@ namespace ZalmeTix.Tests
 
             var psi = new ProcessStartInfo("mono", "ZalmeTix.exe") { WorkingDirectory = exeDir, UseShellExecute = false };
             psi.Environment["MONO_IOMAP"] = "all";
+            psi.Environment["LANG"] = "C.UTF-8";
             psi.Environment["PATH"] = Path.Combine(Meta("StubsDir"), "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
             psi.Environment["STANDIN_MACHINE"] = Machine;
             if (home != null) psi.Environment["HOME"] = home;
