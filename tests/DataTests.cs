@@ -49,7 +49,7 @@ namespace ZalmeTix.Tests
 
         // J8: records are kept newest first; the raw body goes to the webhook when one listens.
         [Fact]
-        public void RecordsAreListedNewestFirstAndForwardedToTheWebhook()
+        public async Task RecordsAreListedNewestFirstAndForwardedToTheWebhook()
         {
             int hookPort = FreePort();
             var hook = new HttpListener();
@@ -64,7 +64,7 @@ namespace ZalmeTix.Tests
             {
                 string first = "{ \"name\": \"Ali Kaya\" }";
                 Assert.True((bool)app.Post("/api/crm/records", first)["webhookSent"]);
-                Assert.Equal(first, received.Result);
+                Assert.Equal(first, await received.WaitAsync(TimeSpan.FromSeconds(30)));
                 hook.Close();
                 Assert.False((bool)app.Post("/api/crm/records", "{\"name\":\"Zeynep Çelik\"}")["webhookSent"]);
                 Assert.Equal("[{\"name\":\"Zeynep \\u00C7elik\"},{\"name\":\"Ali Kaya\"}]", app.Json("/api/crm/records").ToJsonString());
