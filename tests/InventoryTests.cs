@@ -13,9 +13,7 @@ namespace ZalmeTix.Tests
         {
             ["root\\cimv2"] = cimv2 ?? new { },
             ["root\\wmi"] = wmi ?? new { },
-            ["root\\Microsoft\\Windows\\Storage"] = storage ?? new { },
-            ["root\\hp\\instrumentedBIOS"] = new { },
-            ["root\\dcim\\sysman"] = new { }
+            ["root\\Microsoft\\Windows\\Storage"] = storage ?? new { }
         };
 
         /// <summary>
