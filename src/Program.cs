@@ -44,6 +44,10 @@ namespace ZalmeTix
         /// </summary>
         static string BaseDir, BinDir, UiDir, ReportsDir, CrmFile, SessionFile, ConfigFile;
         /// <summary>
+        /// Held by the record POST while it reads, prepends to and rewrites CrmFile.
+        /// </summary>
+        static readonly object CrmLock = new object();
+        /// <summary>
         /// The running listener; the accept loop polls IsListening on it and the form's close
         /// handler stops it, which makes the blocked GetContext throw and ends the loop.
         /// </summary>
@@ -364,11 +368,15 @@ namespace ZalmeTix
                     string body = ReadBody(req);
                     object rec = Json.DeserializeObject(body);
                     // The new record is put first, so the file stays newest-first; the whole list
-                    // is read, prepended and rewritten on every post.
-                    var existing = Json.Deserialize<ArrayList>(File.ReadAllText(CrmFile, Encoding.UTF8)) ?? new ArrayList();
-                    var all = new ArrayList { rec };
-                    all.AddRange(existing);
-                    File.WriteAllText(CrmFile, Json.Serialize(all), Encoding.UTF8);
+                    // is read, prepended and rewritten on every post, under CrmLock so that posts
+                    // handled at the same time do not overwrite each other's record.
+                    lock (CrmLock)
+                    {
+                        var existing = Json.Deserialize<ArrayList>(File.ReadAllText(CrmFile, Encoding.UTF8)) ?? new ArrayList();
+                        var all = new ArrayList { rec };
+                        all.AddRange(existing);
+                        File.WriteAllText(CrmFile, Json.Serialize(all), Encoding.UTF8);
+                    }
 
                     // The record is already on disk before forwarding, so a webhook failure only
                     // leaves webhookSent false and never fails the request.
@@ -426,10 +434,11 @@ namespace ZalmeTix
                 else
                 {
                     // "/" maps to index.html and URL slashes become backslashes under ui, e.g.
-                    // /css/app.css becomes ui\css\app.css.
+                    // /css/app.css becomes ui\css\app.css; a full path that falls outside ui, as a
+                    // rooted part like C:\ makes it, is not served.
                     string webFile = path == "/" ? "index.html" : path.TrimStart('/').Replace('/', '\\');
-                    string filePath = Path.Combine(UiDir, webFile);
-                    if (File.Exists(filePath))
+                    string filePath = Path.GetFullPath(Path.Combine(UiDir, webFile));
+                    if (filePath.StartsWith(UiDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) && File.Exists(filePath))
                     {
                         // The content type follows the extension; unlisted extensions are sent as
                         // octet-stream.

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
@@ -47,7 +48,7 @@ namespace ZalmeTix.Tests
             }
         }
 
-        // J8: records are kept newest first; the raw body goes to the webhook when one listens.
+        // J8: records are kept newest first, also when posted at once; the raw body goes to the webhook when one listens.
         [Fact]
         public async Task RecordsAreListedNewestFirstAndForwardedToTheWebhook()
         {
@@ -68,6 +69,9 @@ namespace ZalmeTix.Tests
                 hook.Close();
                 Assert.False((bool)app.Post("/api/crm/records", "{\"name\":\"Zeynep Çelik\"}")["webhookSent"]);
                 Assert.Equal("[{\"name\":\"Zeynep \\u00C7elik\"},{\"name\":\"Ali Kaya\"}]", app.Json("/api/crm/records").ToJsonString());
+                // Records posted at the same time are all kept.
+                await Task.WhenAll(Enumerable.Range(0, 20).Select(i => Task.Run(() => app.Post("/api/crm/records", "{\"n\":" + i + "}"))));
+                Assert.Equal(22, app.Json("/api/crm/records").AsArray().Count);
             }
         }
 
