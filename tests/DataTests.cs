@@ -21,7 +21,7 @@ namespace ZalmeTix.Tests
             return port;
         }
 
-        // J4: the session text is kept verbatim until it is deleted.
+        // The session text is kept verbatim until it is deleted.
         [Fact]
         public void SessionIsStoredReturnedAndDeleted()
         {
@@ -35,7 +35,7 @@ namespace ZalmeTix.Tests
             }
         }
 
-        // J5: the config text is kept verbatim; without a file it is {}.
+        // The config text is kept verbatim; without a file it is {}.
         [Fact]
         public void ConfigIsStoredVerbatim()
         {
@@ -48,7 +48,7 @@ namespace ZalmeTix.Tests
             }
         }
 
-        // J8: records are kept newest first, also when posted at once; the raw body goes to the webhook when one listens.
+        // Records are kept newest first, also when posted at once; the raw body goes to the webhook when one listens.
         [Fact]
         public async Task RecordsAreListedNewestFirstAndForwardedToTheWebhook()
         {
@@ -75,7 +75,7 @@ namespace ZalmeTix.Tests
             }
         }
 
-        // J9: the report is written under a safe or timestamped name and ends the session; bad JSON is a 500.
+        // The report is written under a safe or timestamped name and ends the session; bad JSON is a 500.
         [Fact]
         public void ReportIsSavedAndEndsTheSession()
         {
@@ -96,7 +96,7 @@ namespace ZalmeTix.Tests
             }
         }
 
-        // J9: with sendEmail the report is mailed through the configured SMTP server (STARTTLS, login).
+        // With sendEmail the report is mailed through the configured SMTP server (STARTTLS, login).
         [Fact]
         public void ReportIsMailedThroughTheConfiguredServer()
         {

@@ -38,7 +38,7 @@ namespace ZalmeTix.Tests
 
         static string Text(JsonNode n) => n?.ToJsonString() ?? "null";
 
-        // J2: the whole inventory of a laptop, as Program.cs computes it.
+        // The whole inventory of a laptop, as Program.cs computes it.
         [Fact]
         public void SysinfoReportsTheMachine()
         {
@@ -107,7 +107,7 @@ namespace ZalmeTix.Tests
             }
         }
 
-        // J3: the live values, averaged, converted, summed and capped as Program.cs does.
+        // The live values, averaged, converted, summed and capped as Program.cs does.
         [Fact]
         public void LiveReportsTheTelemetry()
         {

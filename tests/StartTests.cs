@@ -7,7 +7,7 @@ namespace ZalmeTix.Tests
 {
     public class StartTests
     {
-        // J1: the data folders and an empty record list are made, and the page is served on the first port.
+        // The data folders and an empty record list are made, and the page is served on the first port.
         [Fact]
         public void StartCreatesTheDataFolderAndServesThePage()
         {
@@ -22,7 +22,7 @@ namespace ZalmeTix.Tests
             }
         }
 
-        // J1: a held port is passed over for the next one.
+        // A held port is passed over for the next one.
         [Fact]
         public void StartBindsTheNextPortWhenTheFirstIsHeld()
         {
@@ -36,7 +36,7 @@ namespace ZalmeTix.Tests
             finally { held.Stop(); }
         }
 
-        // J10 and J11: a foreign Origin is refused, a preflight answered, an unknown file is 404.
+        // A foreign Origin is refused, a preflight answered, an unknown file is 404.
         [Fact]
         public void RequestsAreGuardedAndUnknownFilesAreNotFound()
         {

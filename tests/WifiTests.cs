@@ -10,7 +10,7 @@ namespace ZalmeTix.Tests
     {
         static JsonNode State(App app) => JsonNode.Parse(File.ReadAllText(Path.Combine(app.Machine, "wlan", "state.json")));
 
-        // J6: the profile reaches netsh with both values escaped and back, and the machine joins the network.
+        // The profile reaches netsh with both values escaped and back, and the machine joins the network.
         [Fact]
         public void ConnectAddsTheProfileAndJoinsTheNetwork()
         {
@@ -34,7 +34,7 @@ namespace ZalmeTix.Tests
             }
         }
 
-        // J7: the configured network is joined at start only when autoConnect is true.
+        // The configured network is joined at start only when autoConnect is true.
         [Fact]
         public void AutoConnectJoinsTheConfiguredNetworkAtStart()
         {
