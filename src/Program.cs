@@ -227,8 +227,8 @@ namespace ZalmeTix
                 {
                     // Browser profile data goes to a fixed folder under the temp path, so every
                     // launch reuses the same folder.
-                    string u2fol = Path.Combine(Path.GetTempPath(), "ZalmerelWebView2");
-                    var env = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, u2fol);
+                    string userDataFolder = Path.Combine(Path.GetTempPath(), "ZalmerelWebView2");
+                    var env = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, userDataFolder);
                     await webView.EnsureCoreWebView2Async(env);
                     webView.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
                     webView.CoreWebView2.Settings.AreDevToolsEnabled = false;
