@@ -348,8 +348,8 @@ namespace ZalmeTix
                     // A body of JSON null becomes an empty dictionary so the key checks below
                     // still work.
                     var body = Json.Deserialize<Dictionary<string, object>>(ReadBody(req)) ?? new Dictionary<string, object>();
-                    Dictionary<string, object> cfg2 = LoadConfig();
-                    Dictionary<string, object> cfgWifi = (cfg2.ContainsKey("wifi") ? cfg2["wifi"] as Dictionary<string, object> : null);
+                    Dictionary<string, object> cfg = LoadConfig();
+                    Dictionary<string, object> cfgWifi = (cfg.ContainsKey("wifi") ? cfg["wifi"] as Dictionary<string, object> : null);
                     // Each value is taken from the request when present and non-null, else from
                     // the wifi section of config, else empty; an empty SSID makes
                     // ConnectWifiHotspot return a failure result.
