@@ -789,7 +789,7 @@ namespace ZalmeTix
                 long fullCap = batFull.Count > 0 ? WmiLong(batFull[0], "FullChargedCapacity") : 0;
                 // Health is full-charge over design capacity, e.g. 42000 / 50000 * 100 = 84.0; it
                 // stays null when either value is 0 or absent, avoiding a division by zero.
-                object health = designCap > 0 && fullCap > 0 ? (object)Math.Round((double)fullCap / designCap * 100.0, 1) : (object)null;
+                object health = designCap > 0 && fullCap > 0 ? (object)Math.Round((double)fullCap / designCap * 100.0, 1) : null;
                 batteryObj = new Dictionary<string, object>
                 {
                     { "present", true },
@@ -830,12 +830,12 @@ namespace ZalmeTix
                 { "security", new Dictionary<string, object> {
                     { "mdmClean", !isMdmManaged },
                     { "mdmStatus", isMdmManaged ? "KURUMSAL / MDM TESPİT EDİLDİ" : "Temiz (MDM / Autopilot Yok)" },
-                    { "secureBoot", (object)null },
+                    { "secureBoot", null },
                     { "biosPasswordClean", biosPassInfo["clean"] },
                     { "biosPasswordStatus", biosPassInfo["status"] }
                 } },
                 { "cpu", new Dictionary<string, object> { { "name", cpu != null ? WmiStr(cpu, "Name") : "" }, { "cores", cpu != null ? WmiLong(cpu, "NumberOfCores") : 0 }, { "threads", cpu != null ? WmiLong(cpu, "NumberOfLogicalProcessors") : 0 }, { "maxClockMhz", cpu != null ? WmiLong(cpu, "MaxClockSpeed") : 0 } } },
-                { "ram", new Dictionary<string, object> { { "totalGb", cs != null ? Math.Round(WmiLong(cs, "TotalPhysicalMemory") / 1073741824.0, 1) : (object)0.0 }, { "modules", ramList } } },
+                { "ram", new Dictionary<string, object> { { "totalGb", cs != null ? Math.Round(WmiLong(cs, "TotalPhysicalMemory") / 1073741824.0, 1) : 0.0 }, { "modules", ramList } } },
                 { "gpus", gpuList },
                 { "storage", storageList },
                 { "battery", batteryObj },
