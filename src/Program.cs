@@ -200,7 +200,7 @@ namespace ZalmeTix
 
             // The listener is bound first so ActivePort is final before the Load handler
             // navigates.
-            ActivePort = StartInProcessServer(47500);
+            ActivePort = StartInProcessServer(ActivePort);
 
             // Returns at once because the work runs on a pool task, so creating the window does
             // not wait for netsh.
