@@ -737,13 +737,13 @@ namespace ZalmeTix
                 // still null.
                 if (diskIndex >= 0 && (wear == null || hours == null || temp == null))
                 {
-                    var dir = ReadNvmeSmartDirect(diskIndex);
-                    if (wear == null && dir.ContainsKey("wear")) wear = dir["wear"];
-                    if (hours == null && dir.ContainsKey("hours")) hours = dir["hours"];
-                    if (temp == null && dir.ContainsKey("temp")) temp = dir["temp"];
+                    var direct = ReadNvmeSmartDirect(diskIndex);
+                    if (wear == null && direct.ContainsKey("wear")) wear = direct["wear"];
+                    if (hours == null && direct.ContainsKey("hours")) hours = direct["hours"];
+                    if (temp == null && direct.ContainsKey("temp")) temp = direct["temp"];
                     // A zero error count from the counter is replaced by the drive's media-error
                     // count whenever the direct read returned one.
-                    if (errors == 0 && dir.ContainsKey("errors")) errors = dir["errors"];
+                    if (errors == 0 && direct.ContainsKey("errors")) errors = direct["errors"];
                 }
 
                 long health = WmiLong(disk, "HealthStatus");
@@ -861,12 +861,12 @@ namespace ZalmeTix
             object temp = null;
             foreach (ManagementObject t in WmiQuery("root\\cimv2", "SELECT HighPrecisionTemperature, Temperature FROM Win32_PerfFormattedData_Counters_ThermalZoneInformation"))
             {
-                long high = WmiLong(t, "HighPrecisionTemperature"), dec = WmiLong(t, "Temperature");
+                long high = WmiLong(t, "HighPrecisionTemperature"), kelvin = WmiLong(t, "Temperature");
                 // HighPrecisionTemperature is in tenths of kelvin, e.g. 3132 is 313.2 K or about
                 // 40 °C; failing that, Temperature in whole kelvin is used. The thresholds skip
                 // zero or absent readings.
                 if (high > 2000) { temp = Math.Round(high / 10.0 - 273.15, 1); break; }
-                if (dec > 200) { temp = Math.Round(dec - 273.15, 1); break; }
+                if (kelvin > 200) { temp = Math.Round(kelvin - 273.15, 1); break; }
             }
             // The ACPI zone class is tried only if the counter class gave nothing; it also reports
             // tenths of kelvin and only readings above 2000 are kept.
